@@ -932,6 +932,10 @@ WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL;";
 
         // ----------------- config model -----------------
 
+        /// <summary>
+        /// Settings for one migration run. Old task categories and statuses map to new categories
+        /// and states; the default and fallback values cover entries the maps do not list.
+        /// </summary>
         private sealed class MigrationConfig
         {
             /// <summary>
@@ -958,17 +962,27 @@ WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL;";
         /// One entry maps a legacy task category id to a new action tracker category id.
         /// </summary>
         private sealed class CategoryMapping { public int TaskCategoryId { get; set; } public int CategoryId { get; set; } }
+        /// <summary>
+        /// Pairs an old numeric task status with the name of a new workflow state.
+        /// </summary>
         private sealed class StatusMapping   { public int TaskStatusId  { get; set; } public string State   { get; set; } }
         private sealed class StateInfo       { public string State       { get; set; } }
 
         /// <summary>
+        /// One task read from the older action-tracking store.
         /// Holds one tasks row with database NULLs already replaced: 0 for ints, DateTime.Now for
         /// missing timestamps, and null for the nullable fields.
         /// </summary>
         private sealed class TaskRow
         {
             public int Id, SiteId, TaskStatus, CreatedBy, ModifiedBy, CategoryId, IsParent;
+            /// <summary>
+            /// Priority, parent link and due date are nullable, so a task may have none of them.
+            /// </summary>
             public int? Priority, ParentTaskId;
+            /// <summary>
+            /// Kept as a string, unlike the integer Id.
+            /// </summary>
             public string Uid, Description;
             public DateTime? DueDate;
             public DateTime CreatedOn, ModifiedOn;
