@@ -51,30 +51,24 @@ INSERT INTO category_configurations (id,configuration) VALUES (12,'{""Sections""
 
         public MigratorTests()
         {
-            using (var c = new MySqlConnection(ServerConn))
-            {
-                c.Open();
-                new MySqlCommand("CREATE DATABASE " + _db, c).ExecuteNonQuery();
-            }
+            Exec(ServerConn, "CREATE DATABASE " + _db);
             string schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../src/schema.sql"));
             Exec(schema);
         }
 
         public void Dispose()
         {
-            using (var c = new MySqlConnection(ServerConn))
-            {
-                c.Open();
-                new MySqlCommand("DROP DATABASE " + _db, c).ExecuteNonQuery();
-            }
+            Exec(ServerConn, "DROP DATABASE " + _db);
             File.Delete(_configPath);
         }
 
         private string DbConn => ServerConn + ";Database=" + _db;
 
-        private void Exec(string sql)
+        private void Exec(string sql) => Exec(DbConn, sql);
+
+        private static void Exec(string conn, string sql)
         {
-            using (var c = new MySqlConnection(DbConn))
+            using (var c = new MySqlConnection(conn))
             {
                 c.Open();
                 new MySqlCommand(sql, c).ExecuteNonQuery();

@@ -11,7 +11,6 @@ if ! mysqladmin ping >/dev/null 2>&1; then
     service mariadb start
 fi
 mysql -e "CREATE USER IF NOT EXISTS 'migrator'@'127.0.0.1' IDENTIFIED BY 'migrator';
-          CREATE USER IF NOT EXISTS 'migrator'@'localhost' IDENTIFIED BY 'migrator';
-          GRANT ALL ON *.* TO 'migrator'@'127.0.0.1'; GRANT ALL ON *.* TO 'migrator'@'localhost';"
+          GRANT ALL ON *.* TO 'migrator'@'127.0.0.1';"
 export MIGRATOR_TEST_CONN="Server=127.0.0.1;Port=3306;Uid=migrator;Pwd=migrator;SslMode=None"
 dotnet test tests/ActionTrackerMigrator.Tests.csproj
