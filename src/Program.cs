@@ -390,13 +390,15 @@ VALUES (@org, @site, @cat, @uid, @desc, @state, @repby, @ts, @due, @prio, @con, 
             // Runs after every insert, because a child's parent may appear later in the task list.
             // The join swaps each legacy parent id for the new id of the row whose
             // temp_old_task_id equals it. Children with no such parent row are not matched by the
-            // join and keep their value.
+            // join and keep their value. Only children of this run's tasks, which are not yet
+            // flagged migrated, are rewritten; earlier runs' children already hold new ids.
             const string upd = @"
 UPDATE action_trackers child
 JOIN action_trackers parent ON parent.temp_old_task_id = child.parent_task_id
    AND parent.organisation_id = child.organisation_id
 SET child.parent_task_id = parent.id
-WHERE child.organisation_id = @org AND child.temp_old_task_id IS NOT NULL AND child.parent_task_id IS NOT NULL;";
+WHERE child.organisation_id = @org AND child.temp_old_task_id IS NOT NULL AND child.parent_task_id IS NOT NULL
+  AND child.temp_old_task_id IN (SELECT id FROM tasks WHERE organisation_id = @org AND is_task_migrated = 0 AND status = 1);";
             using (var cmd = new MySqlCommand(upd, c, tx))
             {
                 cmd.Parameters.AddWithValue("@org", cfg.OrganisationId);
@@ -415,13 +417,14 @@ WHERE child.organisation_id = @org AND child.temp_old_task_id IS NOT NULL AND ch
 
         private static int MigrateChecks(MySqlConnection c, MySqlTransaction tx, MigrationConfig cfg)
         {
-            // Maps are built from action_trackers rows of the organisation that carry a
-            // temp_old_task_id. They map the old task id to the new tracker id and to the new
-            // category_id.
+            // Maps are built from action_trackers rows of the organisation whose temp_old_task_id
+            // is a task not yet flagged migrated, i.e. the rows of this run. They map the old task
+            // id to the new tracker id and to the new category_id.
             var taskToAtId = new Dictionary<int, int>();
             var taskToCat = new Dictionary<int, int>();
             using (var cmd = new MySqlCommand(
-                "SELECT temp_old_task_id, id, category_id FROM action_trackers WHERE organisation_id=@org AND temp_old_task_id IS NOT NULL", c, tx))
+                "SELECT temp_old_task_id, id, category_id FROM action_trackers WHERE organisation_id=@org AND temp_old_task_id IS NOT NULL" +
+                " AND temp_old_task_id IN (SELECT id FROM tasks WHERE organisation_id = @org AND is_task_migrated = 0 AND status = 1)", c, tx))
             {
                 cmd.Parameters.AddWithValue("@org", cfg.OrganisationId);
                 using (var r = cmd.ExecuteReader())
@@ -549,7 +552,7 @@ ORDER BY r.task_id, cl.display_order, cl.id, a.id;";
             }
 
             int inserted = 0;
-            // Every tracker gets exactly one checks row, including trackers with no checklist
+            // Every tracker of this run gets exactly one checks row, including trackers with no checklist
             // responses; these get an empty question list.
             foreach (var kv in taskToAtId)
             {
@@ -727,7 +730,7 @@ ORDER BY r.task_id, cl.display_order, cl.id, a.id;";
 
         private static int MigrateAssignees(MySqlConnection c, MySqlTransaction tx, MigrationConfig cfg)
         {
-            // A single INSERT ... SELECT copies every active assignee of each migrated task, one
+            // A single INSERT ... SELECT copies every active assignee of each task of this run, one
             // row per assignee. The task assignment's created_by fills both created_by and
             // modified_by.
             const string sql = @"
@@ -736,7 +739,8 @@ INSERT INTO action_trackers_assignees
 SELECT at.id, at.organisation_id, ta.user_id, NOW(), NOW(), ta.created_by, ta.created_by, 1
 FROM action_trackers at
 JOIN task_assignees ta ON ta.task_id = at.temp_old_task_id AND ta.status = 1
-WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL;";
+WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL
+  AND at.temp_old_task_id IN (SELECT id FROM tasks WHERE organisation_id = @org AND is_task_migrated = 0 AND status = 1);";
             using (var cmd = new MySqlCommand(sql, c, tx))
             {
                 cmd.Parameters.AddWithValue("@org", cfg.OrganisationId);
@@ -748,16 +752,17 @@ WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL;";
 
         private static int MigrateAttachments(MySqlConnection c, MySqlTransaction tx, MigrationConfig cfg)
         {
-            // Only attachment rows are copied: each row of entity type 'Tasks' is duplicated under
-            // 'ActionTrackers' with the new tracker id and the same path. The original rows stay
-            // in place.
+            // Only attachment rows are copied: each row of entity type 'Tasks' of a task of this run
+            // is duplicated under 'ActionTrackers' with the new tracker id and the same path. The
+            // original rows stay in place.
             const string sql = @"
 INSERT INTO attachments
     (entity_type, entity_id, attachment_type, path, created, created_by, file_name)
 SELECT 'ActionTrackers', at.id, a.attachment_type, a.path, a.created, a.created_by, a.file_name
 FROM action_trackers at
 JOIN attachments a ON a.entity_type = 'Tasks' AND a.entity_id = at.temp_old_task_id
-WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL;";
+WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL
+  AND at.temp_old_task_id IN (SELECT id FROM tasks WHERE organisation_id = @org AND is_task_migrated = 0 AND status = 1);";
             using (var cmd = new MySqlCommand(sql, c, tx))
             {
                 cmd.Parameters.AddWithValue("@org", cfg.OrganisationId);

@@ -167,11 +167,17 @@ INSERT INTO category_configurations (id,configuration) VALUES (12,'{""Sections""
                 "SELECT a.temp_old_task_id, f.path FROM attachments f JOIN action_trackers a ON a.id = f.entity_id WHERE f.entity_type = 'ActionTrackers'"));
             Assert.Equal(new[] { "1", "1" }, Query("SELECT is_task_migrated FROM tasks"));
 
+            // A later run takes only the new task 100, whose id equals the child's new parent id.
+            Exec("INSERT INTO tasks (id, organisation_id, site_id, task_status, category_id, created_by) VALUES (100,1,5,1,8,9);");
             var again = Run(Config, "--commit");
             Assert.Equal(0, again.code);
-            Assert.Contains("[1] action_trackers        inserted: 0", again.output);
-            Assert.Contains("[5] tasks flagged migrated: 0", again.output);
-            Assert.Equal(new[] { "2" }, Query("SELECT COUNT(*) FROM action_trackers"));
+            Assert.Contains("[1] action_trackers        inserted: 1", again.output);
+            Assert.Contains("[2] action_tracker_checks  inserted: 1", again.output);
+            Assert.Contains("[3] assignees              inserted: 0", again.output);
+            Assert.Contains("[4] attachments            inserted: 0", again.output);
+            Assert.Contains("[5] tasks flagged migrated: 1", again.output);
+            Assert.Equal(new[] { "1" }, Query(
+                "SELECT COUNT(*) FROM action_trackers c JOIN action_trackers p ON p.id = c.parent_task_id AND p.temp_old_task_id = 1 WHERE c.temp_old_task_id = 2"));
         }
 
         [Theory]
