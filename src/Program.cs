@@ -892,7 +892,7 @@ WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL
             /// Null becomes an empty string, then the name is trimmed and lower-cased. For example,
             /// " Open " becomes "open", so lookups ignore case and surrounding spaces.
             /// </summary>
-            private static string K(string s) { return (s ?? string.Empty).Trim().ToLowerInvariant(); }
+            private static string Normalise(string s) { return (s ?? string.Empty).Trim().ToLowerInvariant(); }
 
             /// <summary>
             /// One state is indexed under both its state name and its display name, so a config may
@@ -903,8 +903,8 @@ WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL
                 // The stored name prefers the display name and falls back to the state name when
                 // the display name is null.
                 string name = disp ?? sName;
-                if (!string.IsNullOrWhiteSpace(sName)) _cat[(cat, K(sName))] = (typeId, name);
-                if (!string.IsNullOrWhiteSpace(disp))  _cat[(cat, K(disp))]  = (typeId, name);
+                if (!string.IsNullOrWhiteSpace(sName)) _cat[(cat, Normalise(sName))] = (typeId, name);
+                if (!string.IsNullOrWhiteSpace(disp))  _cat[(cat, Normalise(disp))]  = (typeId, name);
             }
             /// <summary>
             /// Same indexing as AddCategory, but into the category-independent map.
@@ -912,8 +912,8 @@ WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL
             public void AddGeneric(string sName, string disp, int typeId)
             {
                 string name = disp ?? sName;
-                if (!string.IsNullOrWhiteSpace(sName)) _gen[K(sName)] = (typeId, name);
-                if (!string.IsNullOrWhiteSpace(disp))  _gen[K(disp)]  = (typeId, name);
+                if (!string.IsNullOrWhiteSpace(sName)) _gen[Normalise(sName)] = (typeId, name);
+                if (!string.IsNullOrWhiteSpace(disp))  _gen[Normalise(disp)]  = (typeId, name);
             }
             /// <summary>
             /// Returns null only when neither map has the normalised name, and MigrateParents then
@@ -921,7 +921,7 @@ WHERE at.organisation_id = @org AND at.temp_old_task_id IS NOT NULL
             /// </summary>
             public (int typeId, string name)? Resolve(int categoryId, string name)
             {
-                var key = K(name);
+                var key = Normalise(name);
                 (int, string) hit;
                 // Category-specific states take priority over a generic state with the same name.
                 if (_cat.TryGetValue((categoryId, key), out hit)) return hit;      // category + state
