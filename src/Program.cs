@@ -205,7 +205,7 @@ WHERE wc.organisation_id = @org AND wc.module_id = @mod AND wc.status = 1
                         int cat;
                         // dimension_value is read as a string and parsed. Rows whose value is null
                         // or not an integer are skipped rather than failing the run.
-                        if (!int.TryParse(rd.IsDBNull(0) ? (string)null : rd.GetString(0), out cat)) continue;
+                        if (!int.TryParse(rd.IsDBNull(0) ? null : rd.GetString(0), out cat)) continue;
                         // When two rows share a category and a normalised name, the later row
                         // overwrites the earlier one in the resolver.
                         r.AddCategory(cat,
@@ -300,7 +300,7 @@ WHERE t.organisation_id = @org AND t.is_task_migrated = 0 AND t.status = 1;";
                 // category
                 int? catId = catMap.TryGetValue(t.CategoryId, out int mc)
                     ? mc
-                    : (cfg.DefaultCategoryId > 0 ? (int?)cfg.DefaultCategoryId : (int?)null);
+                    : (cfg.DefaultCategoryId > 0 ? cfg.DefaultCategoryId : (int?)null);
 
                 // The fallback is reached only when there is no map hit and DefaultCategoryId is 0
                 // or less.
